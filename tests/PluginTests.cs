@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using SuperFantasyKingdom;
 using Xunit;
