@@ -26,7 +26,7 @@ namespace WorkerShifts {
         new Dictionary<MethodBase, (MethodInfo, bool)>();
 
     internal static void Install(Harmony harmony) {
-      (MethodBase source, string replacement, bool pace)[] sites = {
+      (MethodBase source, string replacement, bool takesSecondArgument)[] sites = {
         (Method(typeof(JobManager), "CheckAllJobsInternal", typeof(bool)), nameof(WorkerClock.IsOpen), false),
         (Method(typeof(JobManager), "GetNewJob", typeof(Job), typeof(Worker), typeof(Job)),
             nameof(WorkerClock.IsOpenForAssignment), true),
@@ -42,7 +42,7 @@ namespace WorkerShifts {
         (Method(typeof(BuildingGeneratingg), "Update", typeof(void)), nameof(WorkerClock.IsOpenForGenerator), true),
         (Method(typeof(BuildingGeneratingElves), "CheckForSpendingFaith", typeof(void)), nameof(WorkerClock.IsOpen), false)
       };
-      foreach ((MethodBase source, string replacement, bool pace) in sites) {
+      foreach ((MethodBase source, string replacement, bool takesSecondArgument) in sites) {
         // Method throws on its own, so only EnumeratorMoveNext can yield null here.
         if (source == null) {
           throw new System.MissingMethodException("WorkerSpecialist.CheckForWork.MoveNext");
@@ -51,7 +51,7 @@ namespace WorkerShifts {
         MethodInfo method = AccessTools.DeclaredMethod(typeof(WorkerClock), replacement);
         // All sites are registered before the first patch because the transpiler looks them up
         // while each site is patched.
-        Replacements[source] = (method, pace);
+        Replacements[source] = (method, takesSecondArgument);
       }
 
       foreach ((MethodBase source, string _, bool _) in sites) {
@@ -68,8 +68,8 @@ namespace WorkerShifts {
     private static IEnumerable<CodeInstruction> ReplaceClock(
         IEnumerable<CodeInstruction> instructions,
         MethodBase original) {
-      List<CodeInstruction> values = instructions.ToList();
-      List<CodeInstruction> clocks = values.FindAll(instruction => instruction.Calls(NativeClock));
+      List<CodeInstruction> codes = instructions.ToList();
+      List<CodeInstruction> clocks = codes.FindAll(instruction => instruction.Calls(NativeClock));
       // Zero or several calls would make the rewrite ambiguous. Throwing fails the patch, and
       // Awake then unpatches everything.
       if (clocks.Count != 1) {
@@ -77,18 +77,18 @@ namespace WorkerShifts {
       }
 
       CodeInstruction clock = clocks[0];
-      (MethodInfo replacement, bool pace) = Replacements[original];
-      if (pace) {
+      (MethodInfo replacement, bool takesSecondArgument) = Replacements[original];
+      if (takesSecondArgument) {
         // The second argument is the Worker parameter of JobManager.GetNewJob, and the instance
         // itself in Worker and building methods.
-        OpCode worker = original.DeclaringType == typeof(JobManager)
+        OpCode loadSecondArgument = original.DeclaringType == typeof(JobManager)
             ? OpCodes.Ldarg_1
             : OpCodes.Ldarg_0;
         // The clock stays on the stack: the old call becomes a load of the worker or building, and
         // the inserted call takes both. Editing the instruction in place keeps any labels that
         // target it.
-        values.Insert(values.IndexOf(clock) + 1, new CodeInstruction(OpCodes.Call, replacement));
-        clock.opcode = worker;
+        codes.Insert(codes.IndexOf(clock) + 1, new CodeInstruction(OpCodes.Call, replacement));
+        clock.opcode = loadSecondArgument;
         clock.operand = null;
       }
       else {
@@ -97,7 +97,7 @@ namespace WorkerShifts {
         clock.operand = replacement;
       }
 
-      return values;
+      return codes;
     }
 
     /// <summary>

@@ -58,10 +58,10 @@ namespace WorkerShifts {
     }
 
     internal static bool CanExtend() {
-      MainManager query = MainManager.Instance;
+      MainManager main = MainManager.Instance;
       GameManager game = GameManager.Instance;
       // Challenge runs and games that are stopped, over or unloading keep native hours.
-      return query != null && !query.IsChallenge() && game != null &&
+      return main != null && !main.IsChallenge() && game != null &&
           game.IsGameRunning() && !game.IsGameOver() && !game.IsUnloading();
     }
 
