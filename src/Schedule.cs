@@ -1,6 +1,4 @@
-using HarmonyLib;
 using SuperFantasyKingdom;
-using UnityEngine;
 
 namespace WorkerShifts {
   internal static class ShiftSchedule {
@@ -99,8 +97,7 @@ namespace WorkerShifts {
     }
 
     private static ShiftPhase GetPhase(DaytimeManager clock) {
-      switch (clock.GetDaytimePhase())
-      {
+      switch (clock.GetDaytimePhase()) {
         case DaytimeManager.DaytimePhase.Sunset:
           return ShiftPhase.Sunset;
         case DaytimeManager.DaytimePhase.Evening:
