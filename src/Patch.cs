@@ -48,10 +48,9 @@ namespace WorkerShifts {
           throw new System.MissingMethodException("WorkerSpecialist.CheckForWork.MoveNext");
         }
 
-        MethodInfo method = AccessTools.DeclaredMethod(typeof(WorkerClock), replacement);
         // All sites are registered before the first patch because the transpiler looks them up
         // while each site is patched.
-        Replacements[source] = (method, takesSecondArgument);
+        Replacements[source] = (AccessTools.DeclaredMethod(typeof(WorkerClock), replacement), takesSecondArgument);
       }
 
       foreach ((MethodBase source, string _, bool _) in sites) {
